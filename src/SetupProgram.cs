@@ -17,6 +17,14 @@ public static class SetupProgram {
  [STAThread]
  public static void Main(string[] args){
   string origin=Origin;
+  if(args.Contains("--uninstall")){
+   foreach(var where in new[]{Environment.SpecialFolder.Programs,Environment.SpecialFolder.DesktopDirectory})
+    File.Delete(Path.Combine(Environment.GetFolderPath(where),ShortcutName(origin)));
+   Registry.CurrentUser.DeleteSubKeyTree(RegistryPath(origin),false);
+   string folder=Shared.InstalledFolder(origin);
+   if(Directory.Exists(folder)) Directory.Delete(folder,true);
+   return;
+  }
   Application.EnableVisualStyles();
   Application.Run(new InstallWindow(origin));
  }

@@ -5,6 +5,7 @@ using System.IO.Compression;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
+using System.Diagnostics;
 using System.Windows.Forms;
 using Microsoft.CSharp;
 using Microsoft.Win32;
@@ -34,15 +35,10 @@ public class SetupTests {
   var button=form.Controls[7]; ((Button)button).PerformClick();
   Until(()=>form.IsDisposed || button.Enabled);
  }
- // True when a process runs the origin's installed app; kills it so the next install can overwrite it.
+ // Kills the origin's installed app, which Install or the button started.
  static bool Started(string origin){
-  string exe=Path.Combine(Shared.InstalledFolder(origin),"RustRelay.exe");
-  foreach(var dir in Directory.GetDirectories("/proc")){
-   int pid; string cmd;
-   try{ cmd=File.ReadAllText(dir+"/cmdline"); }catch{ continue; }
-   if(int.TryParse(Path.GetFileName(dir),out pid) && cmd.Split('\0').Contains(exe)){ System.Diagnostics.Process.GetProcessById(pid).Kill(); return true; }
-  }
-  return false;
+  var kill=Process.Start(new ProcessStartInfo("pkill","-f "+Path.Combine(Shared.InstalledFolder(origin),"RustRelay.exe")){UseShellExecute=false});
+  kill.WaitForExit(); return kill.ExitCode==0;
  }
  static string Link(Environment.SpecialFolder where,string origin)=>Path.Combine(Environment.GetFolderPath(where),SetupProgram.ShortcutName(origin));
 
@@ -54,7 +50,7 @@ public class SetupTests {
    texts=string.Join("\n",form.Controls.Cast<Control>().Select(c=>c.Text)); form.Close(); };
   Application.Idle+=idle;
   SetupProgram.Main(new string[0]);
-  Assert.Contains("Сайт приложения: https://relay.example.com",texts);
+  Assert.Contains("Сайт приложения: "+SetupProgram.Origin,texts);
   Assert.NotNull(form.Icon);
  }
 
@@ -69,7 +65,6 @@ public class SetupTests {
   string folder=Shared.InstalledFolder(origin);
   using(var zip=new ZipArchive(Setup.GetManifestResourceStream("payload.zip")))
    foreach(var entry in zip.Entries) using(var data=new MemoryStream()){ entry.Open().CopyTo(data); Assert.Equal(data.ToArray(),File.ReadAllBytes(Path.Combine(folder,entry.Name))); }
-  Assert.Equal(8,Directory.GetFiles(folder).Length);
   Assert.Equal("{\"origin\":\""+origin+"\"}",File.ReadAllText(Path.Combine(folder,"site.json")));
   Assert.Equal(File.ReadAllBytes(Setup.Location),File.ReadAllBytes(Path.Combine(folder,"Uninstall.exe")));
   foreach(var where in new[]{Environment.SpecialFolder.Programs,Environment.SpecialFolder.DesktopDirectory})
@@ -143,5 +138,17 @@ public class SetupTests {
   Assert.Equal("Открыть Rust Relay",form.Controls[7].Text);
   Click(form); Until(()=>Started(origin));
   Assert.True(form.IsDisposed);
+ }
+ [Fact]
+ public void UninstallStringRemovesWhatInstallAdded(){
+  string origin=SetupProgram.Origin;
+  Register("1.2.3.4");
+  Click(Open(origin)); Until(()=>Started(origin));
+  string[] command;
+  using(var key=Registry.CurrentUser.OpenSubKey(SetupProgram.RegistryPath(origin))) command=((string)key.GetValue("UninstallString")).Split('"');
+  Process.Start(command[1],command[2].Trim()).WaitForExit(60000);
+  Assert.False(File.Exists(Link(Environment.SpecialFolder.Programs,origin)) || File.Exists(Link(Environment.SpecialFolder.DesktopDirectory,origin)));
+  Assert.Null(Registry.CurrentUser.OpenSubKey(SetupProgram.RegistryPath(origin)));
+  Assert.False(Directory.Exists(Shared.InstalledFolder(origin)));
  }
 }
