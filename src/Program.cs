@@ -90,10 +90,9 @@ public class InstallWindow : Form {
     using(var target=File.Create(bootstrap)) source.CopyTo(target);
     try{
      var startInfo=new ProcessStartInfo(bootstrap,"/silent /install"){UseShellExecute=false,CreateNoWindow=true};
-     var process=Process.Start(startInfo);
      // Waits on a worker thread so the window stays responsive; success is judged by re-reading
      // the registry, not by the process exit code.
-     await Task.Run(()=>process.WaitForExit());
+     using(var process=Process.Start(startInfo)) await Task.Run(()=>process.WaitForExit());
      if(!RuntimeInstalled()) throw new InvalidDataException("Microsoft WebView2 не установлен. Проверь доступ к серверам Microsoft и повтори установку.");
     }finally{try{File.Delete(bootstrap);}catch{}}
    }
