@@ -48,7 +48,7 @@ public class InstallWindow : Form {
   var title=new Label(){Text="RUST RELAY", Font=new Font("Segoe UI",27,FontStyle.Bold), ForeColor=Color.FromArgb(234,112,73), Location=new Point(34,30), AutoSize=true};
   var sub=new Label(){Text="Твоя база. Твоя команда. Одно приложение.", Location=new Point(38,98), AutoSize=true};
   var steps=new Label(){Text="01   Установить приложение\n\n02   Войти через Steam\n\n03   Нажать сопряжение в Rust", Location=new Point(38,144), Size=new Size(560,143), Font=new Font("Segoe UI",13)};
-  var siteLabel=new Label(){Text="Сайт приложения: "+this.origin, Location=new Point(38,294), Size=new Size(560,40), ForeColor=Color.FromArgb(167,186,146)};
+  var siteLabel=new Label(){Text="Сайт приложения: "+origin, Location=new Point(38,294), Size=new Size(560,40), ForeColor=Color.FromArgb(167,186,146)};
   desktop=new CheckBox(){Text="Создать ярлык на рабочем столе", Checked=true, Location=new Point(38,337), Size=new Size(450,27)};
   status=new Label(){Text="Установка для текущего пользователя. При необходимости будет\nдобавлен компонент Microsoft WebView2 с серверов Microsoft.", Location=new Point(38,378), Size=new Size(558,48), Font=new Font("Segoe UI",9), ForeColor=Color.FromArgb(162,178,148)};
   progress=new ProgressBar(){Location=new Point(38,435), Size=new Size(346,6), Visible=false};
