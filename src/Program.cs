@@ -124,7 +124,7 @@ public class InstallWindow : Form {
     key.SetValue("DisplayIcon",Path.Combine(folder,"RustRelay.exe"));
     key.SetValue("UninstallString","\""+Path.Combine(folder,"Uninstall.exe")+"\" --uninstall"); key.SetValue("NoModify",1); key.SetValue("NoRepair",1);
    }
-   finished=true; status.Text="Готово. Приложение установлено.\nВойди через Steam и сопряги игровой сервер."; install.Text="Открыть Rust Relay"; progress.Style=ProgressBarStyle.Blocks; progress.Value=100;
+   finished=true; status.Text="Готово. Приложение установлено.\nВойди через Steam и сопряги игровой сервер."; install.Text="Открыть Rust Relay"; progress.Style=ProgressBarStyle.Blocks; progress.Value=progress.Maximum;
   }catch(Exception error){ status.Text=error is InvalidDataException ? error.Message : "Установка не завершена. Закрой открытый Rust Relay и повтори попытку."; desktop.Enabled=true; }
   finally{ working=false; install.Enabled=true; }
   // Runs after finally has cleared working, so Launch also closes the window.
